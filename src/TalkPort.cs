@@ -65,6 +65,7 @@ namespace LibraryForLabVIEW
             if (this.isEnabled)
             {
                 this.isStopped = false;
+                this.stopThread = false;
                 this.thread = new Thread(() =>
                 {
                     this.Talking();

@@ -59,7 +59,7 @@ namespace LibraryForLabVIEW.Tests
         }
 
         [Fact]
-        public void TalkPortSendsOutBytesAndANewlySetArrayOnTheNextRound()
+        public void TalkPortSendsOutBytesAndANewlySetArrayOnTheNextRoundAndAfterARestart()
         {
             var talk = new TalkPort();
             talk.OutBytes = new byte[] { 1, 2, 3 };
@@ -74,10 +74,17 @@ namespace LibraryForLabVIEW.Tests
                 talk.Stop();
                 AssertClosedAfterStop(peer);
             }
+            talk.SetUpSocket(this.Port, true);
+            talk.Start();
+            using (Socket peer = this.Accept())
+            {
+                Assert.Equal(new byte[] { 4, 5 }, peer.ReadBytes());
+                talk.Stop();
+            }
         }
 
         [Fact]
-        public void ListenPortSendsTheRequestAndKeepsTheLatestReply()
+        public void ListenPortSendsTheRequestAndKeepsTheLatestReplyAlsoAfterARestart()
         {
             var listen = new ListenPort();
             listen.SetUpSocket(this.Port, true);
@@ -94,6 +101,16 @@ namespace LibraryForLabVIEW.Tests
                 Assert.Equal(new byte[] { 7, 8, 9 }, listen.OutBytes);
                 listen.Stop();
                 AssertClosedAfterStop(peer);
+            }
+            listen.SetUpSocket(this.Port, true);
+            listen.Start();
+            using (Socket peer = this.Accept())
+            {
+                byte[] request = peer.ReadBytes();
+                peer.WriteBytes(new byte[] { 6 });
+                Assert.Equal(request, peer.ReadBytes());
+                Assert.Equal(new byte[] { 6 }, listen.OutBytes);
+                listen.Stop();
             }
         }
 
