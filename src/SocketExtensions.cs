@@ -37,13 +37,13 @@ namespace LibraryForLabVIEW
             int ReceivedLength = 0;
             // For a length of 600000, the buffer is 262144 and at least three reads are needed:
             // 262144, 262144 and 75712.
-            int ChunkSize = (int)Math.Min(DataLength, (UInt32)MAX_TCP_RX_PACKET_SIZE);
+            int ChunkSize = (int)Math.Min(DataLength, MAX_TCP_RX_PACKET_SIZE);
             byte[] ReceivedData = new byte[ChunkSize];
             using (MemoryStream TotalReceivedData = new MemoryStream(ChunkSize))
             {
                 while (ReceivedLength < DataLength)
                 {
-                    int Count = (int)Math.Min(DataLength - ReceivedLength, (long)MAX_TCP_RX_PACKET_SIZE);
+                    int Count = (int)Math.Min(DataLength - ReceivedLength, MAX_TCP_RX_PACKET_SIZE);
                     ReceiveByte = handler.Receive(ReceivedData, 0, Count, SocketFlags.None);
                     if (ReceiveByte == 0)
                     {
