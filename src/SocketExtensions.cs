@@ -14,20 +14,20 @@ namespace LibraryForLabVIEW
         /// </summary>
         public static  byte[] ReadBytes(this Socket handler)
         {
-            byte[] data = new byte[4];
+            byte[] header = new byte[4];
             int HeaderLength = 0;
             // Receive may return fewer bytes than asked for, so it loops until all four header
             // bytes are in.
-            while (HeaderLength < data.Length)
+            while (HeaderLength < header.Length)
             {
-                int HeaderByte = handler.Receive(data, HeaderLength, data.Length - HeaderLength, SocketFlags.None);
+                int HeaderByte = handler.Receive(header, HeaderLength, header.Length - HeaderLength, SocketFlags.None);
                 if (HeaderByte == 0)
                 {
                     throw new SocketException((int)SocketError.ConnectionReset);
                 }
                 HeaderLength = HeaderLength + HeaderByte;
             }
-            UInt32 DataLength = BitConverter.ToUInt32(data, 0);
+            UInt32 DataLength = BitConverter.ToUInt32(header, 0);
             // A larger length cannot fit in a .NET array.
             if (DataLength > int.MaxValue)
             {
